@@ -531,7 +531,7 @@ namespace LLLEditor
                 if (confirmDiscard)
                 {
                     GUILayout.Label(L.T("Discard everything?", "Descartar tudo?"), sWarn);
-                    if (GUILayout.Button(L.T("Yes", "Sim"), sSmallButton, GUILayout.Width(50))) { confirmDiscard = false; RebuildModel(); SetStatus(L.T("Changes discarded.", "Alterações descartadas.")); }
+                    if (GUILayout.Button(L.T("Yes", "Sim"), sSmallButton, GUILayout.Width(50))) { confirmDiscard = false; GUIUtility.keyboardControl = 0; RebuildModel(); SetStatus(L.T("Changes discarded.", "Alterações descartadas.")); }
                     if (GUILayout.Button(L.T("No", "Não"), sSmallButton, GUILayout.Width(50))) confirmDiscard = false;
                 }
                 else if (GUILayout.Button(L.T("Discard", "Descartar"), sButton, GUILayout.Width(100))) confirmDiscard = true;
@@ -641,7 +641,7 @@ namespace LLLEditor
             GUILayout.BeginHorizontal();
             GUILayout.Label(ld.Name + "  <size=13><color=#8a8a8a>" + ld.Mod + "</color></size>", sTitle);
             GUILayout.FlexibleSpace();
-            if (ld.Dirty && GUILayout.Button(L.T("Undo this moon", "Desfazer nesta lua"), sSmallButton)) { model.LoadDraft(ld); SetStatus(L.T("Changes to " + ld.Name + " undone.", "Alterações de " + ld.Name + " desfeitas.")); }
+            if (ld.Dirty && GUILayout.Button(L.T("Undo this moon", "Desfazer nesta lua"), sSmallButton)) { model.LoadDraft(ld); GUIUtility.keyboardControl = 0; SetStatus(L.T("Changes to " + ld.Name + " undone.", "Alterações de " + ld.Name + " desfeitas.")); }
             GUILayout.EndHorizontal();
 
             if (!ld.Editable)
