@@ -72,10 +72,10 @@ namespace LLLEditor.Example
                     if (!Enum.TryParse(rest, true, out Key key)) { Console.WriteLine("Unknown key: " + rest); return true; }
                     Keyboard.current.Press(key);
                     break;
-                case "click":
+                case "click" when rest.Length > 0:
                     GUIRecorder.Click(rest);
                     break;
-                case "type":
+                case "type" when rest.Length > 0:
                     string[] target = rest.Split(' ', 2);
                     GUIRecorder.Type(target[0], target.Length > 1 ? target[1] : "");
                     break;
