@@ -13,11 +13,14 @@ namespace LLLEditor.Example
     /// <summary>
     /// What the game and LethalLevelLoader hold when the plug-in starts: a few moons, interiors,
     /// enemies and items in PatchedContent, and LethalLevelLoader.cfg bound for every moon and
-    /// interior with automatic config, under the sections and keys the loader uses.
+    /// interior with automatic config, under the sections and keys the loader uses, with each
+    /// enabled section applied to its content.
     /// </summary>
     public static class World
     {
+        // The rarity ranges src/Model.cs applies a save with: interiors' weights, and moons' lists.
         private static readonly Vector2 AnyRarity = new Vector2(0, 999999);
+        private static readonly Vector2 MoonRarity = new Vector2(0, 100);
 
         public static void Create()
         {
@@ -103,19 +106,28 @@ namespace LLLEditor.Example
             {
                 SelectableLevel s = l.SelectableLevel;
                 string section = (l.ContentType == ContentType.Vanilla ? "Vanilla Level:  " : "Custom Level:  ") + s.PlanetName.StripSpecialCharacters().Trim();
-                cfg.Bind(section, "Enable Content Configuration", false, "Use the settings below for this moon.");
-                cfg.Bind(section, "General Settings - Planet Route Price", l.RoutePrice, "");
-                cfg.Bind(section, "Scrap Settings - Minimum Scrap Item Spawns", s.minScrap, "");
-                cfg.Bind(section, "Scrap Settings - Maximum Scrap Item Spawns", s.maxScrap, "");
-                cfg.Bind(section, "Scrap Settings - Minimum Total Scrap Value", s.minTotalScrapValue, "");
-                cfg.Bind(section, "Scrap Settings - Maximum Total Scrap Value", s.maxTotalScrapValue, "");
-                cfg.Bind(section, "Scrap Settings - Scrap Spawning List", string.Join(",", s.spawnableScrap.Select(i => i.spawnableItem.itemName + ":" + i.rarity)), "");
-                cfg.Bind(section, "Enemy Settings - Maximum Inside Enemy Power Count", s.maxEnemyPowerCount, "");
-                cfg.Bind(section, "Enemy Settings - Maximum Outside, Daytime Enemy Power Count", s.maxDaytimeEnemyPowerCount, "");
-                cfg.Bind(section, "Enemy Settings - Maximum Outside, Nighttime Enemy Power Count", s.maxOutsideEnemyPowerCount, "");
-                cfg.Bind(section, "Enemy Settings - Inside Enemies Spawning List", Join(s.Enemies), "");
-                cfg.Bind(section, "Enemy Settings - Outside Daytime Enemies Spawning List", Join(s.DaytimeEnemies), "");
-                cfg.Bind(section, "Enemy Settings - Outside Nighttime Enemies Spawning List", Join(s.OutsideEnemies), "");
+                var enable = cfg.Bind(section, "Enable Content Configuration", false, "Use the settings below for this moon.");
+                var price = cfg.Bind(section, "General Settings - Planet Route Price", l.RoutePrice, "");
+                var minScrap = cfg.Bind(section, "Scrap Settings - Minimum Scrap Item Spawns", s.minScrap, "");
+                var maxScrap = cfg.Bind(section, "Scrap Settings - Maximum Scrap Item Spawns", s.maxScrap, "");
+                var minValue = cfg.Bind(section, "Scrap Settings - Minimum Total Scrap Value", s.minTotalScrapValue, "");
+                var maxValue = cfg.Bind(section, "Scrap Settings - Maximum Total Scrap Value", s.maxTotalScrapValue, "");
+                var scrap = cfg.Bind(section, "Scrap Settings - Scrap Spawning List", string.Join(",", s.spawnableScrap.Select(i => i.spawnableItem.itemName + ":" + i.rarity)), "");
+                var powerInside = cfg.Bind(section, "Enemy Settings - Maximum Inside Enemy Power Count", s.maxEnemyPowerCount, "");
+                var powerDay = cfg.Bind(section, "Enemy Settings - Maximum Outside, Daytime Enemy Power Count", s.maxDaytimeEnemyPowerCount, "");
+                var powerNight = cfg.Bind(section, "Enemy Settings - Maximum Outside, Nighttime Enemy Power Count", s.maxOutsideEnemyPowerCount, "");
+                var inside = cfg.Bind(section, "Enemy Settings - Inside Enemies Spawning List", Join(s.Enemies), "");
+                var day = cfg.Bind(section, "Enemy Settings - Outside Daytime Enemies Spawning List", Join(s.DaytimeEnemies), "");
+                var night = cfg.Bind(section, "Enemy Settings - Outside Nighttime Enemies Spawning List", Join(s.OutsideEnemies), "");
+                // As the loader does at start: an enabled section's values replace the built-in ones.
+                if (!enable.Value) continue;
+                l.RoutePrice = price.Value;
+                s.minScrap = minScrap.Value; s.maxScrap = maxScrap.Value; s.minTotalScrapValue = minValue.Value; s.maxTotalScrapValue = maxValue.Value;
+                s.maxEnemyPowerCount = powerInside.Value; s.maxDaytimeEnemyPowerCount = powerDay.Value; s.maxOutsideEnemyPowerCount = powerNight.Value;
+                s.Enemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(inside.Value, MoonRarity);
+                s.DaytimeEnemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(day.Value, MoonRarity);
+                s.OutsideEnemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(night.Value, MoonRarity);
+                s.spawnableScrap = ConfigHelper.ConvertToSpawnableItemWithRarityList(scrap.Value, MoonRarity);
             }
             foreach (ExtendedDungeonFlow d in PatchedContent.ExtendedDungeonFlows.Where(d => d.GenerateAutomaticConfigurationOptions))
             {
@@ -123,11 +135,16 @@ namespace LLLEditor.Example
                     ? "Vanilla Dungeon:  " + d.DungeonName.StripSpecialCharacters().Trim() + " (" + d.DungeonFlow.name + ")"
                     : "Custom Dungeon:  " + d.DungeonName.StripSpecialCharacters().Trim();
                 LevelMatchingProperties m = d.LevelMatchingProperties ?? new LevelMatchingProperties();
-                cfg.Bind(section, "Enable Content Configuration", false, "Use the settings below for this interior.");
-                cfg.Bind(section, "Dungeon Injection Settings - Manual Mod Names List", Join(m.modNames), "");
-                cfg.Bind(section, "Dungeon Injection Settings - Manual Level Names List", Join(m.planetNames), "");
-                cfg.Bind(section, "Dungeon Injection Settings - Dynamic Level Tags List", Join(m.levelTags), "");
-                cfg.Bind(section, "Dungeon Injection Settings - Dynamic Route Price List", string.Join(",", m.currentRoutePrice.Select(r => r.Min + "-" + r.Max + ":" + r.Rarity)), "");
+                var enable = cfg.Bind(section, "Enable Content Configuration", false, "Use the settings below for this interior.");
+                var mods = cfg.Bind(section, "Dungeon Injection Settings - Manual Mod Names List", Join(m.modNames), "");
+                var planets = cfg.Bind(section, "Dungeon Injection Settings - Manual Level Names List", Join(m.planetNames), "");
+                var tags = cfg.Bind(section, "Dungeon Injection Settings - Dynamic Level Tags List", Join(m.levelTags), "");
+                var prices = cfg.Bind(section, "Dungeon Injection Settings - Dynamic Route Price List", string.Join(",", m.currentRoutePrice.Select(r => r.Min + "-" + r.Max + ":" + r.Rarity)), "");
+                if (!enable.Value) continue;
+                m.modNames = ConfigHelper.ConvertToStringWithRarityList(mods.Value, AnyRarity);
+                m.planetNames = ConfigHelper.ConvertToStringWithRarityList(planets.Value, AnyRarity);
+                m.levelTags = ConfigHelper.ConvertToStringWithRarityList(tags.Value, AnyRarity);
+                m.currentRoutePrice = ConfigHelper.ConvertToVector2WithRarityList(prices.Value, AnyRarity);
             }
             cfg.Save();
             cfg.SaveOnConfigSet = true;

@@ -157,6 +157,14 @@ namespace LLLEditor.Tests
             Assert.Equal(2, level.SelectableLevel.maxDaytimeEnemyPowerCount);
             Assert.Equal(new[] { "Bracken", "Hoarding bug", "Snare flea" }, level.SelectableLevel.Enemies.Select(e => e.enemyType.enemyName));
             Assert.Contains(Game.Interior("Mansion").LevelMatchingProperties.planetNames, p => p.Name == "Experimentation" && p.Rarity == 40);
+
+            // The next start shows what was saved.
+            g = Game.Start(keepFiles: true);
+            id = Id("Experimentation"); mansion = Game.Interior("Mansion").GetInstanceID();
+            s = g.Run("host", "key F8", "show");
+            Assert.Contains("[41 Experimentation  Vanilla  •  $120]", s);
+            Assert.Contains($"(dw_{mansion}_{id})\"40\"", s);
+            Assert.Contains("Snare flea  Vanilla", g.Run("click Inside enemies", "show"));
         }
 
         [Fact]
