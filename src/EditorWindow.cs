@@ -205,6 +205,7 @@ namespace LLLEditor
                     SelectCategory(null);
                     // The method returns early so the rest of the detail is not drawn for a
                     // category that has just been deleted.
+                    GUILayout.EndHorizontal();
                     return;
                 }
                 if (GUILayout.Button(L.T("No", "Não"), sSmallButton, GUILayout.Width(50))) confirmDeleteCategory = false;

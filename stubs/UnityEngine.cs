@@ -401,6 +401,8 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             Flush();
+            // As the engine does when a GUI pass leaves layout groups open.
+            if (horizontal.Count > 0) Console.WriteLine("GUI Error: Invalid GUILayout state. Verify that all layout Begin/End calls match.");
             last = building;
             modalLastFrame = modalThisFrame;
             Unmatched = clickTarget != null || typeTarget != null;

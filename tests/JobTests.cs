@@ -210,6 +210,7 @@ namespace LLLEditor.Tests
 
             s = g.Run("click Delete", "click Yes", "show");
             Assert.Contains("Category \"Heavy\" deleted", s);
+            Assert.DoesNotContain("GUI Error", s);
             Assert.Contains("No categories yet.", s);
             Assert.DoesNotContain("Heavy", File.ReadAllText(file));
         }
