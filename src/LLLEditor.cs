@@ -90,7 +90,7 @@ namespace LLLEditor
         public List<Weighted> DScrap;
 
         /// <summary>
-        /// Default values kept beside the config entries, one per numeric ConfigEntry above.
+        /// Draft values kept beside the config entries, one per numeric ConfigEntry above.
         /// </summary>
         public int DRoutePrice, DMinScrap, DMaxScrap, DMinValue, DMaxValue, DPowerInside, DPowerDay, DPowerNight;
 

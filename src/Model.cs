@@ -361,7 +361,7 @@ namespace LLLEditor
             // Aplica no SelectableLevel na hora
             var sel = ld.Level.SelectableLevel;
             // Weights parsed from the string are kept within 0 to 100.
-            var nullRarity = new Vector2(0, 100); // faixa do peso
+            var rarityRange = new Vector2(0, 100); // faixa do peso
             ld.Level.RoutePrice = ld.DRoutePrice;
             sel.minScrap = ld.DMinScrap;
             sel.maxScrap = ld.DMaxScrap;
@@ -370,10 +370,10 @@ namespace LLLEditor
             sel.maxEnemyPowerCount = ld.DPowerInside;
             sel.maxDaytimeEnemyPowerCount = ld.DPowerDay;
             sel.maxOutsideEnemyPowerCount = ld.DPowerNight;
-            sel.Enemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(ld.Inside.Value, nullRarity);
-            sel.DaytimeEnemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(ld.Day.Value, nullRarity);
-            sel.OutsideEnemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(ld.Night.Value, nullRarity);
-            sel.spawnableScrap = ConfigHelper.ConvertToSpawnableItemWithRarityList(ld.Scrap.Value, nullRarity);
+            sel.Enemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(ld.Inside.Value, rarityRange);
+            sel.DaytimeEnemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(ld.Day.Value, rarityRange);
+            sel.OutsideEnemies = ConfigHelper.ConvertToSpawnableEnemyWithRarityList(ld.Night.Value, rarityRange);
+            sel.spawnableScrap = ConfigHelper.ConvertToSpawnableItemWithRarityList(ld.Scrap.Value, rarityRange);
             ld.Dirty = false;
         }
 
@@ -387,11 +387,11 @@ namespace LLLEditor
 
             var m = dd.Flow.LevelMatchingProperties;
             // Interior weights use a much wider range than the moon lists' 0 to 100.
-            var any = new Vector2(0, 999999); // faixa ampla do peso
-            m.planetNames = ConfigHelper.ConvertToStringWithRarityList(dd.LevelNames.Value, any);
-            m.modNames = ConfigHelper.ConvertToStringWithRarityList(dd.ModNames.Value, any);
-            m.levelTags = ConfigHelper.ConvertToStringWithRarityList(dd.LevelTags.Value, any);
-            m.currentRoutePrice = ConfigHelper.ConvertToVector2WithRarityList(dd.RoutePrices.Value, any);
+            var wideRarityRange = new Vector2(0, 999999); // faixa ampla do peso
+            m.planetNames = ConfigHelper.ConvertToStringWithRarityList(dd.LevelNames.Value, wideRarityRange);
+            m.modNames = ConfigHelper.ConvertToStringWithRarityList(dd.ModNames.Value, wideRarityRange);
+            m.levelTags = ConfigHelper.ConvertToStringWithRarityList(dd.LevelTags.Value, wideRarityRange);
+            m.currentRoutePrice = ConfigHelper.ConvertToVector2WithRarityList(dd.RoutePrices.Value, wideRarityRange);
             dd.Dirty = false;
         }
     }
