@@ -649,7 +649,7 @@ namespace LLLEditor
             {
                 GUILayout.BeginVertical(sLockBanner);
                 GUILayout.Label(L.T("LOCKED  <size=12>: enemies, scrap and general settings are shown read-only.</size>", "BLOQUEADA  <size=12>: inimigos, sucata e configurações gerais aparecem só para consulta.</size>"), sWarnBold);
-                GUILayout.Label((string)ld.LockReason, sDim);
+                GUILayout.Label(ld.LockReason, sDim);
                 GUILayout.Label(L.T("This moon's interiors can still be edited, because LLL stores that choice in each interior's config.", "Os interiores desta lua continuam editáveis, porque o LLL guarda essa escolha no config de cada interior."), sDim);
                 GUILayout.EndVertical();
                 GUILayout.Space(4);
@@ -734,7 +734,7 @@ namespace LLLEditor
                 // Say which rule takes priority so the user knows why changing this moon's weight won't matter.
                 if (!d.Editable)
                 {
-                    GUILayout.Label((string)d.LockReason + (eff > 0 ? L.T(" It currently appears on this moon with weight " + eff + ".", " Hoje ele aparece nesta lua com peso " + eff + ".") : ""), sDim);
+                    GUILayout.Label(d.LockReason + (eff > 0 ? L.T(" It currently appears on this moon with weight " + eff + ".", " Hoje ele aparece nesta lua com peso " + eff + ".") : ""), sDim);
                 }
                 else if (other > w)
                 {
