@@ -857,7 +857,8 @@ namespace LLLEditor
                 if (list.Any(w => w.Name.Equals(c.Name, StringComparison.OrdinalIgnoreCase))) continue;
                 if (!Contains(c.Name, popupSearch) && !Contains(c.Mod, popupSearch)) continue;
                 string label = c.Name + "   <size=11><color=#8a8a8a>" + c.Mod + "  •  " + c.Hint + "</color></size>";
-                if (GUILayout.Button(label, shown++ % 2 == 0 ? sMoonButton : sMoonButton))
+                shown++;
+                if (GUILayout.Button(label, sMoonButton))
                 {
                     // New entries start with a rarity of 20 for scrap and 25 for enemies.
                     list.Add(new Weighted(c.Name, scrap ? 20 : 25, c.Mod));
