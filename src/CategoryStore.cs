@@ -92,7 +92,7 @@ namespace LLLEditor
                 return null;                              // empty or duplicate name
             // Ties go to the lowest index, so the first eight categories each get a different
             // colour before any repeats.
-            int pick = System.Linq.Enumerable.Range(0, Palette.Length)
+            int pick = Enumerable.Range(0, Palette.Length)
                 .OrderBy(i => All.Count(c => c.color == i)).First();
             var c = new Category { name = name, color = pick };
             All.Add(c);
